@@ -206,7 +206,7 @@ namespace Westwind.BusinessObjects
             // Commands are generated only once. A retained DataAdapter keeps the commands from its
             // first save.
             if (this.DataAdapter == null)
-                this.LoadDataAdapterCommands(new OdbcCommand("SELECT * FROM " + DatabaseTablename),ref this.DataAdapter);
+                this.LoadDataAdapterCommands(this.CreateCommand("SELECT * FROM " + DatabaseTablename),ref this.DataAdapter);
 
             // *** Pass on transaction if used
             DataAdapter.InsertCommand.Transaction=this.Transaction;

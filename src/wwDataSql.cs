@@ -223,7 +223,7 @@ namespace Westwind.BusinessObjects
             // Commands are generated only when no adapter exists yet. An adapter kept from an
             // earlier save keeps its commands.
             if (this.DataAdapter == null)
-                this.LoadDataAdapterCommands(new SqlCommand("SELECT * FROM " + DatabaseTablename),ref  this.DataAdapter);
+                this.LoadDataAdapterCommands(this.CreateCommand("SELECT * FROM " + DatabaseTablename),ref  this.DataAdapter);
 
             // *** Pass on transaction if used
             DataAdapter.InsertCommand.Transaction=this.Transaction;
