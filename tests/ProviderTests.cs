@@ -172,4 +172,41 @@ namespace Westwind.BusinessObjects.Tests
             "Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=" + port + ";Database=x;Uid=x;Pwd=x";
         protected override string IdMarker => "?";
     }
+
+    public class SqlTests : ProviderTests
+    {
+        protected override wwData CreateData() => new wwDataSql();
+        protected override string ConnectionString => Environment.GetEnvironmentVariable("WWDATA_SQL");
+        protected override string ConnectionStringOnPort(int port) =>
+            "Server=127.0.0.1," + port + ";User ID=x;Password=x;Encrypt=false;Connect Timeout=2";
+        protected override string IdMarker => "@id";
+
+        [Fact]
+        public void Execute_WithSchema_GivesThePrimaryKey()
+        {
+            this.Data.ExecuteWithSchema = true;
+            DataTable table = this.Data.Execute("select * from " + Table, "items").Tables["items"];
+
+            Assert.Equal("id", Assert.Single(table.PrimaryKey).ColumnName);
+        }
+
+        [Fact]
+        public void CreateNewId_CountsUpForATableAndKey()
+        {
+            int first = this.Data.CreateNewId(Table, "id");
+
+            Assert.True(first > 0, this.Data.ErrorMessage);
+            Assert.Equal(first + 1, this.Data.CreateNewId(Table, "id"));
+        }
+
+        [Fact]
+        public void CreateNewId_BeforeOpen_ReturnsMinusOneWithError()
+        {
+            wwData data = this.CreateData();
+            data.ConnectionString = this.ConnectionString;
+
+            Assert.Equal(-1, data.CreateNewId(Table, "id"));
+            Assert.NotEqual("", data.ErrorMessage);
+        }
+    }
 }
