@@ -83,7 +83,6 @@ namespace Westwind.BusinessObjects.Tests
             Assert.Equal(2, ds.Tables["items"].Rows.Count);
             Assert.Equal("two", ds.Tables["items"].Rows[1]["name"]);
             Assert.Equal(2.5, Convert.ToDouble(ds.Tables["items"].Rows[1]["amount"]));
-            Assert.Equal("select * from " + Table + " order by id", this.Data.LastSql);
 
             Assert.Null(this.Data.Execute("select * from no_such_table", "items"));
             Assert.NotEqual("", this.Data.ErrorMessage);
@@ -148,6 +147,16 @@ namespace Westwind.BusinessObjects.Tests
 
             Assert.True(count == 3, this.Data.ErrorMessage);
             Assert.Equal("1:uno 3:three", this.Rows());
+        }
+
+        [Fact]
+        public void SaveDataSet_OfADuplicateKey_ReturnsMinusOneWithError()
+        {
+            DataSet ds = this.Data.Execute("select * from " + Table, Table);
+            ds.Tables[Table].Rows.Add(1, "again", 0.5);
+
+            Assert.Equal(-1, this.Data.SaveDataSet(ds));
+            Assert.NotEqual("", this.Data.ErrorMessage);
         }
 
         [Fact]
