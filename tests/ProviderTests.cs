@@ -8,7 +8,7 @@ using Xunit;
 namespace Westwind.BusinessObjects.Tests
 {
     /// <summary>
-    /// The jobs every provider offers, run by one subclass a provider against its own server.
+    /// What every provider does, run by one subclass a provider against its own server.
     /// </summary>
     public abstract class ProviderTests : IDisposable
     {
