@@ -24,12 +24,12 @@ namespace Westwind.BusinessObjects
 
             // The builder requires an OdbcDataAdapter. The select is assigned before the Get calls
             // because generation reads the adapter's current select command.
-            OdbcCommandBuilder b = new OdbcCommandBuilder((OdbcDataAdapter)Adapter);
+            OdbcCommandBuilder builder = new OdbcCommandBuilder((OdbcDataAdapter)Adapter);
             
             Adapter.SelectCommand = SelectCommand;
-            Adapter.DeleteCommand = b.GetDeleteCommand();                
-            Adapter.UpdateCommand = b.GetUpdateCommand();
-            Adapter.InsertCommand = b.GetInsertCommand();
+            Adapter.DeleteCommand = builder.GetDeleteCommand();                
+            Adapter.UpdateCommand = builder.GetUpdateCommand();
+            Adapter.InsertCommand = builder.GetInsertCommand();
 
             return true;
         }

@@ -24,13 +24,13 @@ namespace Westwind.BusinessObjects
 
             // The builder reads the adapter's select command when each Get call runs, so the
             // select must be assigned before the Get calls. The cast requires a SqlDataAdapter.
-            SqlCommandBuilder b = new SqlCommandBuilder((SqlDataAdapter)Adapter);
+            SqlCommandBuilder builder = new SqlCommandBuilder((SqlDataAdapter)Adapter);
             Adapter.SelectCommand = SelectCommand;
             // Generation needs key columns in the select's result; without a primary key or unique
             // column the update and delete Get calls throw.
-            Adapter.DeleteCommand = b.GetDeleteCommand();                
-            Adapter.UpdateCommand = b.GetUpdateCommand();
-            Adapter.InsertCommand = b.GetInsertCommand();
+            Adapter.DeleteCommand = builder.GetDeleteCommand();                
+            Adapter.UpdateCommand = builder.GetUpdateCommand();
+            Adapter.InsertCommand = builder.GetInsertCommand();
 
             return true;
         }
