@@ -243,7 +243,7 @@ namespace Westwind.BusinessObjects
             // A null UpdateCommand marks an adapter whose commands still need generating. The ref
             // lets the caller reuse the result.
             if (DataAdapter == null)
-                DataAdapter = (OdbcDataAdapter)this.CreateDataAdapter("SELECT * FROM " + DatabaseTablename);
+                DataAdapter = this.CreateDataAdapter("SELECT * FROM " + DatabaseTablename);
 
             // *** Create and assign the various commands
             if (DataAdapter.UpdateCommand == null)

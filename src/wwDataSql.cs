@@ -259,7 +259,7 @@ namespace Westwind.BusinessObjects
             // The ref adapter lets the caller keep the built adapter across saves. A null
             // UpdateCommand is the sign that commands still need generating.
             if (DataAdapter == null)
-                DataAdapter = (SqlDataAdapter)this.CreateDataAdapter("SELECT * FROM " + DatabaseTablename);
+                DataAdapter = this.CreateDataAdapter("SELECT * FROM " + DatabaseTablename);
 
             // *** Create and assign the various commands
             if (DataAdapter.UpdateCommand == null)
@@ -331,9 +331,7 @@ namespace Westwind.BusinessObjects
             }
             
             // The output value is unboxed directly to int.
-            int nNewId = (int) cmd.Parameters["@nRetVal"].Value;
-            
-            return nNewId;
+            return (int) cmd.Parameters["@nRetval"].Value;
         }       
     }
 }
